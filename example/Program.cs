@@ -22,14 +22,18 @@ var (telemetry, matchedTelemetry, allInfo, resultStatus) = await ((ITelemetryCol
     .GetTelemetryDataAsync(request.PluginIDs!, request.SearchParams!, CancellationToken.None);
 
 Console.WriteLine($"ResultStatus: {resultStatus}");
-Console.WriteLine("Telemetry:");
-foreach (CommodityDataCommonFormat device in telemetry) Console.WriteLine($"  {device.Name} ({device.DeviceType})");
-Console.WriteLine("MatchedTelemetry:");
-foreach (CommodityDataCommonFormat device in matchedTelemetry) Console.WriteLine($"  {device.Name} ({device.DeviceType})");
+PrintDevices("Telemetry", telemetry);
+PrintDevices("MatchedTelemetry", matchedTelemetry);
 Console.WriteLine("AllInfo:");
 Console.Write(allInfo);
 
 agent.PluginManager.StopPlugins(plugins);
+
+static void PrintDevices(string title, List<CommodityDataCommonFormat> devices)
+{
+    Console.WriteLine($"{title}:");
+    foreach (CommodityDataCommonFormat device in devices) Console.WriteLine($"  {device.Name} ({device.DeviceType})");
+}
 
 record Request(List<PluginEntry> Plugins, List<Guid>? PluginIDs, List<SearchParam>? SearchParams);
 
