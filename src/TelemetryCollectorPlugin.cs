@@ -714,6 +714,11 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
                 return;
             }
             object? propValue = typeof(CommodityDataCommonFormat).GetProperty(param.PropertyName)?.GetValue(deviceByDatatypeId, null);
+            if (propValue == null)
+            {
+                IsSearchMatched = false;
+                return;
+            }
             if (propValue!.GetType() == typeof(bool))
             {
                 propValue = propValue!.ToString()?.ToLower();
@@ -823,13 +828,17 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
 
 
             /// <summary>
-            /// Both lists are always appended together, so their lengths stay equal, as
+            /// Both lists are always appended together under one lock, because the collection
+            /// tasks call this in parallel, so their lengths stay equal, as
             /// FormatTelemetryInfoMsg relies on.
             /// </summary>
             public void AddMessage(string message, string deviceType)
             {
-                _additionalInfo.Add(message);
-                _DeviceType.Add(deviceType);
+                lock (_additionalInfo)
+                {
+                    _additionalInfo.Add(message);
+                    _DeviceType.Add(deviceType);
+                }
             }
         }
     }

@@ -99,6 +99,24 @@ public class TelemetryCollectorTests
 
         Assert.Equal(["CPU0"], Names(result.Telemetry));
         Assert.Equal($"DeviceType:\r\nAddInfo:Plugin ID '{unknown}' is not available\r\n\r\n", result.AllInfo);
+
+        // Many unknown plugins at once, each on its own pool task: no message is lost. The log is
+        // silenced here, because its writes to standard error would keep the tasks apart.
+        TextWriter original = Console.Error;
+        Console.SetError(TextWriter.Null);
+        try
+        {
+            for (int round = 0; round < 50; round++)
+            {
+                List<Guid> unknowns = [.. Enumerable.Range(0, 1000).Select(_ => Guid.NewGuid())];
+                string allInfo = (await collector.GetTelemetryDataAsync(unknowns, [], CancellationToken.None)).AllInfo;
+                Assert.Equal(unknowns.Count, allInfo.Split("' is not available").Length - 1);
+            }
+        }
+        finally
+        {
+            Console.SetError(original);
+        }
     }
 
     private class ThrowingPlugin : IDiagnostic, IAgentPlugin
@@ -142,6 +160,13 @@ public class TelemetryCollectorTests
         Assert.Equal(3, result.Telemetry.Count);
         Assert.Equal(["Primary Battery"], Names(result.MatchedTelemetry));
         Assert.Contains("Matched values for DeviceType are 1", result.AllInfo);
+
+        // A device whose searched property is null is not matched, and the call still answers.
+        DiagnosticPlugin unbranded = new(Guid.NewGuid(), [new() { DeviceType = DeviceType.Battery, Name = "Unbranded", Manufacturer = null! }]);
+        var withNull = await Start(BatteryPlugin(), unbranded).Collector.GetTelemetryDataAsync(null!,
+            [Param("Battery", 2, "exact", "allof", Group(("Manufacturer", "Acme")))], CancellationToken.None);
+        Assert.Equal("Pass", withNull.ResultStatus);
+        Assert.Equal(["Primary Battery", "Spare Battery"], Names(withNull.MatchedTelemetry));
     }
 
     [Fact]
