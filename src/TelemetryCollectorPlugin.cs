@@ -50,14 +50,14 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
             agent.PluginManager.PluginsStarted += (sender, args) =>
             {
                 // Plugins are keyed by their agent GUID. A plugin started again replaces the
-                // earlier entry.
+                // earlier entry. The lock keeps a running collection from reading it meanwhile.
                 foreach ((Guid p, IDiagnostic t) in
-                    GetDiagnosticPlugins(args)) _diagPlugins[p] = t;
+                    GetDiagnosticPlugins(args)) lock (_diagPlugins) _diagPlugins[p] = t;
             };
             agent.PluginManager.PluginsStopped += (sender, args) =>
             {
                 foreach ((Guid p, _) in
-                    GetDiagnosticPlugins(args)) _diagPlugins.Remove(p);
+                    GetDiagnosticPlugins(args)) lock (_diagPlugins) _diagPlugins.Remove(p);
             };
             _log.Trace("TelemetryCollectorPlugin constructed.");
         }
@@ -67,9 +67,9 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
             CancellationToken cancellationToken)
         {
             _log.Info($"{nameof(TelemetryCollectorPlugin)} Processing {nameof(GetTelemetryDataAsync)}...");
-            // This registration only logs. The token itself is passed to each plugin's
-            // CollectData.
-            cancellationToken.Register(() => _log.Info($"{nameof(GetTelemetryDataAsync)} Cancellation requested."));
+            // This registration only logs, and is released when the call returns. The token itself
+            // is passed to each plugin's CollectData.
+            using CancellationTokenRegistration registration = cancellationToken.Register(() => _log.Info($"{nameof(GetTelemetryDataAsync)} Cancellation requested."));
             AdditionalInfo addinfo = new AdditionalInfo();
 
             var ResultStatus = String.Empty;
@@ -77,7 +77,7 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
             if (pluginIDs == null || !pluginIDs.Any())
             {
                 _log.Info($"{nameof(TelemetryCollectorPlugin)} {nameof(GetTelemetryDataAsync)} pluginIDs list is empty.");
-                pluginIDs = _diagPlugins.Keys.ToList();
+                lock (_diagPlugins) pluginIDs = _diagPlugins.Keys.ToList();
             }
 
             if (searchParams == null)
@@ -120,7 +120,9 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
             {
                 // An unknown or stopped plugin adds a message and contributes no devices. It does
                 // not fail the call.
-                if (!_diagPlugins.TryGetValue(pluginId, out IDiagnostic? plugin))
+                IDiagnostic? plugin;
+                lock (_diagPlugins) _diagPlugins.TryGetValue(pluginId, out plugin);
+                if (plugin == null)
                 {
                     addinfo.AddMessage($"Plugin ID '{pluginId}' is not available", string.Empty);
                     return Enumerable.Empty<CommodityDataCommonFormat>();
@@ -327,8 +329,8 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
                             else if (duplicateProperty)
                             {
                                 // After a duplicate is found, the dictionary holds only the
-                                // offending group with its full property list. Only its first
-                                // property is named.
+                                // offending group with the properties of its first duplicated
+                                // name. That name is reported once.
                                 foreach (KeyValuePair<int, List<SearchProperty>> group in groupIndexUnmatchedProperties)
                                 {
                                     foreach (SearchProperty searchProperty in group.Value)
@@ -429,7 +431,7 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
                         .Where(g => g.Count() > 1).ToList().Count > 0)
                     {
                         groupIndexUnmatchedProperties.Clear();
-                        groupIndexUnmatchedProperties[j] = parameter.Parameters;
+                        groupIndexUnmatchedProperties[j] = parameter.Parameters.GroupBy(x => x.PropertyName).First(g => g.Count() > 1).ToList();
                         duplicateProperty = true;
                         return 0;
                     }
