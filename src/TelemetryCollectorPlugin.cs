@@ -8,7 +8,6 @@ using Torritix.TechHub.Diagnostics.TelemetryCollector.Interfaces;
 using Torritix.TechHub.Sdk.Common;
 using Torritix.TechHub.Sdk.Common.Utilities.Logging;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -111,7 +110,7 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
             // FilterData must stay before ResultStatus in this tuple. Tuple elements are evaluated
             // left to right, and FilterData sets ResultStatus through its ref parameter. Moving
             // ResultStatus earlier would return the empty string it started with.
-            return (AllDevices, FilterData(AllDevices!, addinfo, searchParams, ref ResultStatus), FormatTelemetryInfoMsg(addinfo._additionalInfo, addinfo._DeviceType), ResultStatus);
+            return (AllDevices, FilterData(AllDevices, addinfo, searchParams, ref ResultStatus), FormatTelemetryInfoMsg(addinfo._additionalInfo, addinfo._DeviceType), ResultStatus);
         }
         private IEnumerable<CommodityDataCommonFormat> CollectData(Guid pluginId, AdditionalInfo addinfo,
             CancellationToken cancellationToken)
@@ -364,7 +363,6 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
                                 ResultStatus = Fail;
                                 bResultFlag = false;
                             }
-                            CommodityDataCommonFormat MatchedDevices = new CommodityDataCommonFormat();
                         }
                         else
                         {
@@ -402,9 +400,6 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
             bool IsSearchMatched = true;
             int j = 0;
             Dictionary<int, int> groupIndexCount = [];
-            var instance = searchParam.Instance;
-
-            IsSearchMatched = true;
 
             var originalDevices = devicesByDatatypeId;
             if (searchParam.AllParameters != null)
@@ -487,7 +482,7 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
                         }
                         // The survivors of this property become the input for the next property of
                         // the same group.
-                        devicesByDatatypeId = FilteredDevices.ConvertAll(t => t).ToList();
+                        devicesByDatatypeId = FilteredDevices.ToList();
                         FilteredDevices.Clear();
                     }
 
@@ -496,7 +491,7 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
                     filteredDevices = filteredDevices.Concat(devicesByDatatypeId).ToList();
                     // For anyof, the first group whose count reaches Instance wins, and later
                     // groups are not evaluated.
-                    if (instance > 0 && groupIndexCount[j] >= instance && searchParam.OperatorName.Equals(AnyOf, StringComparison.OrdinalIgnoreCase))
+                    if (searchParam.Instance > 0 && groupIndexCount[j] >= searchParam.Instance && searchParam.OperatorName.Equals(AnyOf, StringComparison.OrdinalIgnoreCase))
                     {
                         return groupIndexCount[j];
                     }
@@ -543,7 +538,6 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
                 {
                     foreach (var deviceByDatatypeId in devicesByDatatypeId)
                     {
-                        var devicesByDatatype = devicesByDatatypeId.ToList();
                         FilterByProperties(deviceByDatatypeId, searchParam, prop, ref IsSearchMatched, ref addinfo, ref IsPropertyIncorrect);
                         if (IsPropertyIncorrect)
                         {
@@ -555,7 +549,7 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
                         {
                             // A property is recorded as unmatched only when the last device has
                             // been checked.
-                            if (devicesByDatatype.IndexOf(deviceByDatatypeId) == devicesByDatatype.Count - 1 && !unMatchedPropertyList.Contains(prop))
+                            if (devicesByDatatypeId.IndexOf(deviceByDatatypeId) == devicesByDatatypeId.Count - 1 && !unMatchedPropertyList.Contains(prop))
                             {
                                 IsSearchMatchedForAll = false;
                                 unMatchedPropertyList.Add(prop);
@@ -563,7 +557,7 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
                         }
 
                         if (parameter.Parameters.IndexOf(prop) == parameter.Parameters.Count - 1 &&
-                            devicesByDatatype.IndexOf(deviceByDatatypeId) == devicesByDatatype.Count - 1 &&
+                            devicesByDatatypeId.IndexOf(deviceByDatatypeId) == devicesByDatatypeId.Count - 1 &&
                             unMatchedPropertyList.Count > 0 && searchParam.OperatorName.Equals(AllOf, StringComparison.OrdinalIgnoreCase))
                         {
                             return false;
@@ -581,7 +575,7 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
                         if (!IsSearchMatched && searchParam.OperatorName.Equals(AnyOf, StringComparison.OrdinalIgnoreCase)
                             && searchParam.AllParameters.IndexOf(parameter) == searchParam.AllParameters.Count - 1
                             && parameter.Parameters.IndexOf(prop) == parameter.Parameters.Count - 1
-                            && devicesByDatatype.IndexOf(deviceByDatatypeId) == devicesByDatatype.Count - 1)
+                            && devicesByDatatypeId.IndexOf(deviceByDatatypeId) == devicesByDatatypeId.Count - 1)
                         {
                             return false;
                         }
@@ -721,23 +715,23 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
                 IsSearchMatched = false;
                 return;
             }
-            if (propValue!.GetType() == typeof(bool))
+            if (propValue.GetType() == typeof(bool))
             {
-                propValue = propValue!.ToString()?.ToLower();
+                propValue = propValue.ToString()!.ToLower();
             }
-            if (propValue!.GetType() == typeof(List<string>))
+            if (propValue.GetType() == typeof(List<string>))
             {
-                List<object>? objList = (propValue as IEnumerable<string> ?? Array.Empty<string>())!.Cast<object>().ToList();
+                List<string> values = (List<string>)propValue;
                 if (SearchCriteria.Equals(Contains, StringComparison.OrdinalIgnoreCase) &&
 
-                    objList.Any(p => p.ToString()!.Contains(param.Value)))
+                    values.Any(p => p.Contains(param.Value)))
                 {
                     IsSearchMatched = true;
                     return;
                 }
                 else if (SearchCriteria.Equals(Exact, StringComparison.OrdinalIgnoreCase) &&
 
-                    objList.Any(p => p.ToString()!.Equals(param.Value)))
+                    values.Any(p => p.Equals(param.Value)))
                 {
                     IsSearchMatched = true;
                     return;
@@ -749,14 +743,14 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
 
             if (SearchCriteria.Equals(Contains, StringComparison.OrdinalIgnoreCase) &&
 
-                propValue!.ToString()!.Contains(param.Value))
+                propValue.ToString()!.Contains(param.Value))
             {
                 IsSearchMatched = true;
                 return;
             }
             if (SearchCriteria.Equals(Exact, StringComparison.OrdinalIgnoreCase) &&
 
-                propValue!.ToString()!.Equals(param.Value))
+                propValue.ToString()!.Equals(param.Value))
             {
                 IsSearchMatched = true;
                 return;
@@ -772,7 +766,7 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
         /// </summary>
         private static IEnumerable<(Guid, IDiagnostic)> GetDiagnosticPlugins(PluginStateChangedEventArgs args) =>
             args.ChangedPlugins.Where(plugin => plugin is IDiagnostic && plugin is IAgentPlugin)
-                .Select(plugin => ((plugin as IAgentPlugin)!.GetAgentPluginInfo().PluginGuid, plugin as IDiagnostic)!);
+                .Select(plugin => ((plugin as IAgentPlugin)!.GetAgentPluginInfo().PluginGuid, (IDiagnostic)plugin));
 
         /// <summary>
         /// Obtain AgentPluginInfo structure
