@@ -50,13 +50,13 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
             {
                 // Plugins are keyed by their agent GUID. A plugin started again replaces the
                 // earlier entry. The lock keeps a running collection from reading it meanwhile.
-                foreach ((Guid p, IDiagnostic t) in
-                    GetDiagnosticPlugins(args)) lock (_diagPlugins) _diagPlugins[p] = t;
+                foreach ((Guid pluginGuid, IDiagnostic plugin) in
+                    GetDiagnosticPlugins(args)) lock (_diagPlugins) _diagPlugins[pluginGuid] = plugin;
             };
             agent.PluginManager.PluginsStopped += (sender, args) =>
             {
-                foreach ((Guid p, _) in
-                    GetDiagnosticPlugins(args)) lock (_diagPlugins) _diagPlugins.Remove(p);
+                foreach ((Guid pluginGuid, _) in
+                    GetDiagnosticPlugins(args)) lock (_diagPlugins) _diagPlugins.Remove(pluginGuid);
             };
             _log.Trace("TelemetryCollectorPlugin constructed.");
         }
@@ -265,7 +265,6 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
                     else
                     {
                         IEnumerable<CommodityDataCommonFormat>? devicesPropertyList = devicesByDataTypeId.ToList().AsEnumerable();
-                        List<CommodityDataCommonFormat> FilteredDevices = new List<CommodityDataCommonFormat>();
 
                         // When SearchPattern is missing, DepthSearch is used.
                         if (string.IsNullOrEmpty(searchParam.SearchPattern) || searchParam.SearchPattern.Equals(DepthSearch, StringComparison.OrdinalIgnoreCase))
@@ -312,9 +311,9 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
                                 {
                                     if (group.Value.Count > 0)
                                     {
-                                        foreach (SearchProperty grp in group.Value)
+                                        foreach (SearchProperty unmatchedProperty in group.Value)
                                         {
-                                            addinfo.AddMessage($"'PropertyName: {grp.PropertyName} and PropertyValue: {grp.Value}' are not matched for all the devices in GroupNo:{group.Key}." +
+                                            addinfo.AddMessage($"'PropertyName: {unmatchedProperty.PropertyName} and PropertyValue: {unmatchedProperty.Value}' are not matched for all the devices in GroupNo:{group.Key}." +
                                                 $"In addition, some other properties also might not be matching for this group"
                                                 , searchParam.DeviceType);
                                             break;
@@ -430,7 +429,7 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
                         duplicateProperty = true;
                         return 0;
                     }
-                    List<CommodityDataCommonFormat> FilteredDevices = new List<CommodityDataCommonFormat>();
+                    List<CommodityDataCommonFormat> devicesMatchingProperty = new List<CommodityDataCommonFormat>();
 
                     foreach (SearchProperty prop in parameter.Parameters)
                     {
@@ -465,7 +464,7 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
                                 if (searchParam.OperatorName.Equals(AllOf, StringComparison.OrdinalIgnoreCase)
                                     || (searchParam.OperatorName.Equals(AnyOf, StringComparison.OrdinalIgnoreCase)))
                                 {
-                                    FilteredDevices.Add(deviceByDatatypeId);
+                                    devicesMatchingProperty.Add(deviceByDatatypeId);
                                 }
                             }
 
@@ -474,16 +473,16 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
                             // property. If nothing passes, the count keeps its initial 0.
                             if (parameter.Parameters.IndexOf(prop) == parameter.Parameters.Count - 1)
                             {
-                                if (FilteredDevices.Count > 0)
+                                if (devicesMatchingProperty.Count > 0)
                                 {
-                                    groupIndexCount[j] = FilteredDevices.Count;
+                                    groupIndexCount[j] = devicesMatchingProperty.Count;
                                 }
                             }
                         }
                         // The survivors of this property become the input for the next property of
                         // the same group.
-                        devicesByDatatypeId = FilteredDevices.ToList();
-                        FilteredDevices.Clear();
+                        devicesByDatatypeId = devicesMatchingProperty.ToList();
+                        devicesMatchingProperty.Clear();
                     }
 
                     // Devices that survived each group are appended. A device matching two groups
