@@ -420,12 +420,13 @@ namespace Torritix.TechHub.Diagnostics.TelemetryCollectorPlugin
                     // If any property name repeats inside a group, the search stops at once. The
                     // unmatched map is replaced with that group alone so the caller can report the
                     // duplicate.
-                    if (parameter.Parameters
+                    var duplicatedNames = parameter.Parameters
                         .GroupBy(x => x.PropertyName)
-                        .Where(g => g.Count() > 1).ToList().Count > 0)
+                        .Where(g => g.Count() > 1).ToList();
+                    if (duplicatedNames.Count > 0)
                     {
                         groupIndexUnmatchedProperties.Clear();
-                        groupIndexUnmatchedProperties[j] = parameter.Parameters.GroupBy(x => x.PropertyName).First(g => g.Count() > 1).ToList();
+                        groupIndexUnmatchedProperties[j] = duplicatedNames[0].ToList();
                         duplicateProperty = true;
                         return 0;
                     }
